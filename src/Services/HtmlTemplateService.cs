@@ -612,7 +612,7 @@ public static class HtmlTemplateService
                     }}
                 }} else if (href && href.startsWith('#')) {{
                     e.preventDefault();
-                    scrollToHeading(href.substring(1));
+                    scrollToHeading(decodeURIComponent(href.substring(1)));
                 }}
             }}
         }});

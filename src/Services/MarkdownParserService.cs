@@ -28,8 +28,8 @@ public class MarkdownParserService
     public MarkdownParserService()
     {
         _pipeline = new MarkdownPipelineBuilder()
-            .UseAdvancedExtensions()
             .UseAutoIdentifiers(AutoIdentifierOptions.GitHub)
+            .UseAdvancedExtensions()
             .Build();
     }
 

@@ -1,0 +1,8 @@
+namespace MarkdownReaderWin10.Models;
+
+public enum DocumentViewMode
+{
+    Reader,
+    Split,
+    Source
+}
