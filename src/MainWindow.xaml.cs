@@ -46,6 +46,8 @@ namespace MarkdownReaderWin10
         private MarkdownDocumentTab? _currentTab;
         private bool _isUpdatingTextFromCode;
         private bool _isFullScreen;
+        // WinUI allows only one open ContentDialog, so each dialog waits here for the one before it.
+        private readonly SemaphoreSlim _dialogGate = new(1, 1);
         private ElementTheme _currentTheme = ElementTheme.Default;
 
         // ====================================================================
@@ -443,8 +445,13 @@ namespace MarkdownReaderWin10
                 webView.CoreWebView2.WebMessageReceived += OnWebViewMessageReceived;
 
                 // NavigateToString replaces the whole page, which resets any earlier body zoom, so
-                // the zoom has to be applied again after navigation.
+                // the zoom is applied again once the new page has finished loading.
+                var navigated = new TaskCompletionSource();
+                void OnNavigated(WebView2 sender, CoreWebView2NavigationCompletedEventArgs args) => navigated.TrySetResult();
+                webView.NavigationCompleted += OnNavigated;
                 webView.NavigateToString(html);
+                await navigated.Task;
+                webView.NavigationCompleted -= OnNavigated;
 
                 // Apply current zoom
                 if (_currentTab != null)
@@ -656,6 +663,11 @@ namespace MarkdownReaderWin10
             if (_currentTab != null)
             {
                 _currentTab.ViewMode = DocumentViewMode.Split;
+                // Edits in one mode reach only that mode's box, so the box of the mode being
+                // opened is refilled from the tab before it can be typed in.
+                _isUpdatingTextFromCode = true;
+                SplitSourceBox.Text = _currentTab.RawMarkdown;
+                _isUpdatingTextFromCode = false;
                 UpdateViewMode(DocumentViewMode.Split);
                 RenderCurrentTabHtml();
             }
@@ -666,6 +678,10 @@ namespace MarkdownReaderWin10
             if (_currentTab != null)
             {
                 _currentTab.ViewMode = DocumentViewMode.Source;
+                // The split box's edits are copied into the source box in the same way.
+                _isUpdatingTextFromCode = true;
+                MarkdownSourceBox.Text = _currentTab.RawMarkdown;
+                _isUpdatingTextFromCode = false;
                 UpdateViewMode(DocumentViewMode.Source);
             }
         }
@@ -865,14 +881,18 @@ namespace MarkdownReaderWin10
             // Zoom is only pushed to the visible web view; the other view receives the stored
             // factor the next time it is rendered.
             string scaleScript = $"document.body.style.zoom = '{newZoom.ToString(System.Globalization.CultureInfo.InvariantCulture)}'";
-            if (_currentTab.ViewMode == DocumentViewMode.Reader)
+            try
             {
-                await MarkdownWebView.ExecuteScriptAsync(scaleScript);
+                if (_currentTab.ViewMode == DocumentViewMode.Reader)
+                {
+                    await MarkdownWebView.ExecuteScriptAsync(scaleScript);
+                }
+                else if (_currentTab.ViewMode == DocumentViewMode.Split)
+                {
+                    await SplitWebView.ExecuteScriptAsync(scaleScript);
+                }
             }
-            else if (_currentTab.ViewMode == DocumentViewMode.Split)
-            {
-                await SplitWebView.ExecuteScriptAsync(scaleScript);
-            }
+            catch { }
         }
 
         private async void ResetZoom()
@@ -882,14 +902,18 @@ namespace MarkdownReaderWin10
             UpdateStatusBar(_currentTab);
 
             string scaleScript = "document.body.style.zoom = '1.0'";
-            if (_currentTab.ViewMode == DocumentViewMode.Reader)
+            try
             {
-                await MarkdownWebView.ExecuteScriptAsync(scaleScript);
+                if (_currentTab.ViewMode == DocumentViewMode.Reader)
+                {
+                    await MarkdownWebView.ExecuteScriptAsync(scaleScript);
+                }
+                else if (_currentTab.ViewMode == DocumentViewMode.Split)
+                {
+                    await SplitWebView.ExecuteScriptAsync(scaleScript);
+                }
             }
-            else if (_currentTab.ViewMode == DocumentViewMode.Split)
-            {
-                await SplitWebView.ExecuteScriptAsync(scaleScript);
-            }
+            catch { }
         }
 
         // ====================================================================
@@ -921,10 +945,11 @@ namespace MarkdownReaderWin10
             }
             catch { }
 
-            // Re-generate HTML for code highlights
-            if (_currentTab != null)
+            // Re-generate HTML for code highlights in every tab, so a tab switched to later
+            // renders with the new theme
+            foreach (var tab in _tabs)
             {
-                UpdateParsedContent(_currentTab);
+                UpdateParsedContent(tab);
             }
         }
 
@@ -1042,7 +1067,7 @@ namespace MarkdownReaderWin10
                 Margin = new Thickness(0, 4, 0, 0)
             };
             // This button closes the dialog itself, so ShowAsync then returns None and neither
-            // Primary nor Secondary branch runs.
+            // Primary nor Secondary branch runs; its message waits for the dialog to close.
             unregisterBtn.Click += (s, args) =>
             {
                 AssociationService.UnregisterAssociations();
@@ -1053,7 +1078,16 @@ namespace MarkdownReaderWin10
 
             dialog.Content = contentPanel;
 
-            var result = await dialog.ShowAsync();
+            await _dialogGate.WaitAsync();
+            ContentDialogResult result;
+            try
+            {
+                result = await dialog.ShowAsync();
+            }
+            finally
+            {
+                _dialogGate.Release();
+            }
             if (result == ContentDialogResult.Primary)
             {
                 bool success = AssociationService.RegisterAssociations();
@@ -1086,7 +1120,15 @@ namespace MarkdownReaderWin10
                 CloseButtonText = "OK",
                 XamlRoot = this.Content.XamlRoot
             };
-            await dialog.ShowAsync();
+            await _dialogGate.WaitAsync();
+            try
+            {
+                await dialog.ShowAsync();
+            }
+            finally
+            {
+                _dialogGate.Release();
+            }
         }
     }
 }

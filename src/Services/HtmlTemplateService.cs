@@ -6,7 +6,7 @@ public static class HtmlTemplateService
 {
     public static string BuildHtml(string htmlBody, string baseDirectory = "", string theme = "system")
     {
-        string baseTag = string.IsNullOrEmpty(baseDirectory) ? "" : $"<base href=\"file:///{baseDirectory.Replace('\\', '/')}/\" />";
+        string baseTag = string.IsNullOrEmpty(baseDirectory) ? "" : $"<base href=\"file:///{baseDirectory.Replace("%", "%25").Replace("#", "%23").Replace('\\', '/')}/\" />";
 
         return $@"<!DOCTYPE html>
 <html lang=""ru"" data-theme=""{theme}"">
