@@ -1078,16 +1078,7 @@ namespace MarkdownReaderWin10
 
             dialog.Content = contentPanel;
 
-            await _dialogGate.WaitAsync();
-            ContentDialogResult result;
-            try
-            {
-                result = await dialog.ShowAsync();
-            }
-            finally
-            {
-                _dialogGate.Release();
-            }
+            var result = await ShowDialogAsync(dialog);
             if (result == ContentDialogResult.Primary)
             {
                 bool success = AssociationService.RegisterAssociations();
@@ -1120,10 +1111,15 @@ namespace MarkdownReaderWin10
                 CloseButtonText = "OK",
                 XamlRoot = this.Content.XamlRoot
             };
+            await ShowDialogAsync(dialog);
+        }
+
+        private async Task<ContentDialogResult> ShowDialogAsync(ContentDialog dialog)
+        {
             await _dialogGate.WaitAsync();
             try
             {
-                await dialog.ShowAsync();
+                return await dialog.ShowAsync();
             }
             finally
             {
