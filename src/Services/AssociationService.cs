@@ -132,31 +132,31 @@ public static class AssociationService
 
             // 3) Applications и App Paths
             string exeName = Path.GetFileName(exePath);
-            using (RegistryKey? appPaths = Registry.CurrentUser.CreateSubKey(@"Software\Classes\Applications\" + exeName))
+            using (RegistryKey? application = Registry.CurrentUser.CreateSubKey(@"Software\Classes\Applications\" + exeName))
             {
-                appPaths.SetValue("FriendlyAppName", "Markdown Reader (Windows 10)");
-                using (RegistryKey? icon = appPaths.CreateSubKey("DefaultIcon"))
+                application.SetValue("FriendlyAppName", "Markdown Reader (Windows 10)");
+                using (RegistryKey? icon = application.CreateSubKey("DefaultIcon"))
                 {
                     icon!.SetValue("", iconValue);
                 }
-                using (RegistryKey? shell = appPaths.CreateSubKey(@"SupportedTypes"))
+                using (RegistryKey? supportedTypes = application.CreateSubKey(@"SupportedTypes"))
                 {
                     foreach (string ext in Extensions)
                     {
-                        shell.SetValue(ext, string.Empty);
+                        supportedTypes.SetValue(ext, string.Empty);
                     }
                 }
-                using (RegistryKey? shell = appPaths.CreateSubKey(@"shell\open\command"))
+                using (RegistryKey? shell = application.CreateSubKey(@"shell\open\command"))
                 {
                     shell.SetValue("", openCommand);
                 }
             }
             // App Paths lets the shell start the app by exe name alone. "Path" sets the working
             // directory to the app folder.
-            using (RegistryKey? reg = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\" + exeName))
+            using (RegistryKey? appPaths = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\" + exeName))
             {
-                reg.SetValue("", exePath);
-                reg.SetValue("Path", AppContext.BaseDirectory);
+                appPaths.SetValue("", exePath);
+                appPaths.SetValue("Path", AppContext.BaseDirectory);
             }
 
             // 4) Capabilities — например, что приложение может обслуживать расширения
