@@ -756,7 +756,7 @@ namespace MarkdownReaderWin10
             }
             catch (Exception ex)
             {
-                ShowErrorDialog("Ошибка открытия файла", ex.Message);
+                ShowMessageDialog("Ошибка открытия файла", ex.Message);
             }
         }
 
@@ -790,7 +790,7 @@ namespace MarkdownReaderWin10
             }
             catch (Exception ex)
             {
-                ShowErrorDialog("Ошибка сохранения", ex.Message);
+                ShowMessageDialog("Ошибка сохранения", ex.Message);
             }
         }
 
@@ -810,7 +810,7 @@ namespace MarkdownReaderWin10
             }
             catch (Exception ex)
             {
-                ShowErrorDialog("Ошибка экспорта", ex.Message);
+                ShowMessageDialog("Ошибка экспорта", ex.Message);
             }
         }
 
@@ -841,7 +841,7 @@ namespace MarkdownReaderWin10
             }
             catch (Exception ex)
             {
-                ShowErrorDialog("Ошибка печати", ex.Message);
+                ShowMessageDialog("Ошибка печати", ex.Message);
             }
         }
 
@@ -1072,7 +1072,7 @@ namespace MarkdownReaderWin10
             {
                 AssociationService.UnregisterAssociations();
                 dialog.Hide();
-                ShowErrorDialog("Сброс ассоциаций", "Ассоциации для файлов Markdown были сброшены.");
+                ShowMessageDialog("Сброс ассоциаций", "Ассоциации для файлов Markdown были сброшены.");
             };
             contentPanel.Children.Add(unregisterBtn);
 
@@ -1084,11 +1084,11 @@ namespace MarkdownReaderWin10
                 bool success = AssociationService.RegisterAssociations();
                 if (success)
                 {
-                    ShowErrorDialog("Успешно", "Markdown Reader успешно зарегистрирован по умолчанию для открытия файлов .md, .markdown, .mdown!");
+                    ShowMessageDialog("Успешно", "Markdown Reader успешно зарегистрирован по умолчанию для открытия файлов .md, .markdown, .mdown!");
                 }
                 else
                 {
-                    ShowErrorDialog("Ошибка", "Не удалось записать ассоциации в реестр Windows.");
+                    ShowMessageDialog("Ошибка", "Не удалось записать ассоциации в реестр Windows.");
                 }
             }
             else if (result == ContentDialogResult.Secondary)
@@ -1102,7 +1102,7 @@ namespace MarkdownReaderWin10
         // ====================================================================
         // Helper Methods
         // ====================================================================
-        private async void ShowErrorDialog(string title, string message)
+        private async void ShowMessageDialog(string title, string message)
         {
             var dialog = new ContentDialog
             {
